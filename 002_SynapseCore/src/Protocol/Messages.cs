@@ -44,6 +44,7 @@ public sealed record RequestMessage : ProtocolMessage
   public required string Method { get; init; }
   public required JsonElement Params { get; init; }
   public int? TimeoutMs { get; init; }
+  public string? IdempotencyKey { get; init; }
 }
 
 public sealed record ProtocolError

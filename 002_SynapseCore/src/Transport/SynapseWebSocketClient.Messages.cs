@@ -183,7 +183,7 @@ public sealed partial class SynapseWebSocketClient
                 }
                 else
                 {
-                    response = await _options.Handler!.HandleAsync(request, requestCts.Token)
+                    response = await _options.Handler(request, requestCts.Token)
                         .ConfigureAwait(false);
                 }
             }
@@ -196,7 +196,7 @@ public sealed partial class SynapseWebSocketClient
                 {
                     Id = request.Id,
                     Ok = false,
-                    Error = new ProtocolError { Code = "CANCELLED", Message = "Request cancelled by the gateway." },
+                    Error = new ProtocolError { Code = "CANCELLED", Message = "Request cancelled by the gateway.", UserMessage = "The request was cancelled.", Retryable = false },
                 };
             }
             catch (OperationCanceledException)

@@ -1,4 +1,3 @@
-using Synapse.Core.Auth;
 using Synapse.Core.Logging;
 using Synapse.Core.Policy;
 using Synapse.Core.Protocol;
