@@ -77,12 +77,13 @@ public sealed class SettingsForm : Form
         _password.PlaceholderText = setupPresenter.HasStoredPassword
             ? "Leave blank to keep the stored password"
             : "No password stored";
-        autoCountGroup.Controls.Add(table);
         _testButton = new Button { Text = "Test connection", Location = new Point(16, 150), Size = new Size(130, 28) };
         _testButton.Click += async (_, _) => await OnTestConnectionAsync();
         autoCountGroup.Controls.Add(_testButton);
         _testResult = new Label { Location = new Point(156, 150), Size = new Size(552, 34), AutoEllipsis = true, Text = "Not tested yet.", ForeColor = SystemColors.GrayText };
         autoCountGroup.Controls.Add(_testResult);
+        // Added last, so the table lies under the button and its result label instead of hiding them.
+        autoCountGroup.Controls.Add(table);
         Controls.Add(autoCountGroup);
 
         var pairingGroup = new GroupBox { Text = "VelmeVex pairing", Location = new Point(16, 210), Size = new Size(724, 150), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
@@ -141,9 +142,9 @@ public sealed class SettingsForm : Form
         _message = new Label { Location = new Point(16, 558), Size = new Size(724, 44), ForeColor = Color.FromArgb(180, 30, 30), AutoEllipsis = true };
         Controls.Add(_message);
 
-        _saveButton = new Button { Text = "Save", Location = new Point(556, 620), Size = new Size(130, 34), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+        _saveButton = new Button { Text = "Save", Location = new Point(502, 620), Size = new Size(130, 34), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
         _saveButton.Click += async (_, _) => await OnSaveAsync();
-        var cancel = new Button { Text = "Cancel", Location = new Point(694, 620), Size = new Size(100, 34), Anchor = AnchorStyles.Bottom | AnchorStyles.Right, DialogResult = DialogResult.Cancel };
+        var cancel = new Button { Text = "Cancel", Location = new Point(640, 620), Size = new Size(100, 34), Anchor = AnchorStyles.Bottom | AnchorStyles.Right, DialogResult = DialogResult.Cancel };
         Controls.Add(_saveButton);
         Controls.Add(cancel);
         CancelButton = cancel;
@@ -165,7 +166,7 @@ public sealed class SettingsForm : Form
         try
         {
             SyncDraft();
-            var result = await _setup.TestConnectionAsync(_draft, retryConnectivity: true, operation.Token);
+            var result = await _setup.TestConnectionAsync(_draft, useStoredPassword: true, operation.Token);
             // The form may have closed while the await was pending, and touching a disposed label
             // would throw, so results are dropped once the form is gone or this run was cancelled.
             if (IsGone || operation.IsCancellationRequested)

@@ -89,7 +89,6 @@ public sealed class SetupForm : Form
         _password.PlaceholderText = presenter.HasStoredPassword
             ? "Leave blank to keep the stored password"
             : "Required";
-        autoCountGroup.Controls.Add(fields);
 
         _testButton = new Button
         {
@@ -109,6 +108,8 @@ public sealed class SetupForm : Form
             ForeColor = SystemColors.GrayText,
         };
         autoCountGroup.Controls.Add(_testResult);
+        // Added last, so the table lies under the button and its result label instead of hiding them.
+        autoCountGroup.Controls.Add(fields);
         Controls.Add(autoCountGroup);
 
         // --- VelmeVex ---
