@@ -206,6 +206,9 @@ internal sealed class Gateway(GatewayOptions options)
 
     private async Task RelayAsync(HttpListenerContext context, string id)
     {
+        // A connector that has just connected gets a moment to say hello.
+        for (var i = 0; i < 50 && _byId.TryGetValue(id, out var waiting) && waiting.Socket is not null && !waiting.SaidHello; i++)
+            await Task.Delay(100);
         if (!_byId.TryGetValue(id, out var connector) || connector.Socket is not { } socket || !connector.SaidHello)
         {
             await ReplyAsync(context, 409, Error($"Connector '{id}' is not connected."));

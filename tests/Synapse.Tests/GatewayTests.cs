@@ -26,7 +26,7 @@ public sealed class VelmeVexStandIn : IDisposable
         Port = new Random().Next(41000, 49000);
         BaseUrl = $"http://127.0.0.1:{Port}";
         _process = Process.Start(new ProcessStartInfo("dotnet",
-            $"\"{Path.Combine(dir!.FullName, "stubs", "VelmeVex", "bin", "VelmeVex.dll")}\" --port {Port} --artifact-threshold 64 --heartbeat 1")
+            $"\"{Path.Combine(dir!.FullName, "stubs", "VelmeVex", "bin", "VelmeVex.dll")}\" --port {Port} --artifact-threshold 16 --heartbeat 1")
         {
             RedirectStandardOutput = true,
             UseShellExecute = false,
@@ -139,7 +139,7 @@ public sealed class GatewayTests(VelmeVexStandIn gateway) : IClassFixture<VelmeV
         var rows = await Relay(paired.ConnectorId, new { method = "invoke", @params = new { requestId = "gw-rows", typeName = "ItemDataAccess", method = "GetItems" } });
 
         Assert.Equal(StandIn.Book, ping.GetProperty("result").GetProperty("accountBook").GetString());
-        Assert.Equal(64, host.ArtifactThresholdBytes);
+        Assert.Equal(16, host.ArtifactThresholdBytes);
         Assert.Equal("UNSUPPORTED", unknown.GetProperty("error").GetProperty("code").GetString());
         Assert.True(saved.GetProperty("ok").GetBoolean());
         Assert.Equal("INVALID_ARGUMENT", noKey.GetProperty("error").GetProperty("code").GetString());
