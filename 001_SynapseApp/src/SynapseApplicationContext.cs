@@ -154,8 +154,9 @@ public sealed class SynapseApplicationContext : ApplicationContext
             _status = _status with { AutoCount = AutoCountState.LoginFailed, AutoCountError = message, LastError = message };
         }
 
-        if (!_secrets.TryGet(SynapseSecrets.DeviceToken(_config.ConnectorId), out var deviceToken) || string.IsNullOrEmpty(deviceToken)
-            || string.IsNullOrWhiteSpace(_config.VelmeVexBaseUrl))
+        string? deviceToken = null;
+        if (string.IsNullOrWhiteSpace(_config.ConnectorId) || string.IsNullOrWhiteSpace(_config.VelmeVexBaseUrl)
+            || !_secrets.TryGet(SynapseSecrets.DeviceToken(_config.ConnectorId), out deviceToken) || string.IsNullOrEmpty(deviceToken))
         {
             _logger.Warn("VelmeVex is not paired; the connector stays offline.");
             _status = _status with { LastError = "This profile is not paired with VelmeVex. Pair it in Settings." };

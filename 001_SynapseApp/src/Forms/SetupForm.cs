@@ -89,11 +89,12 @@ public sealed class SetupForm : Form
         _password.PlaceholderText = presenter.HasStoredPassword
             ? "Leave blank to keep the stored password"
             : "Required";
+        autoCountGroup.Controls.Add(fields);
 
         _testButton = new Button
         {
             Text = "Test connection",
-            Location = new Point(16, 150),
+            Location = new Point(16, 156),
             Size = new Size(130, 28),
         };
         _testButton.Click += async (_, _) => await OnTestConnectionAsync();
@@ -101,15 +102,13 @@ public sealed class SetupForm : Form
 
         _testResult = new Label
         {
-            Location = new Point(156, 150),
+            Location = new Point(156, 156),
             Size = new Size(552, 34),
             AutoEllipsis = true,
             Text = "Not tested yet.",
             ForeColor = SystemColors.GrayText,
         };
         autoCountGroup.Controls.Add(_testResult);
-        // Added last, so the table lies under the button and its result label instead of hiding them.
-        autoCountGroup.Controls.Add(fields);
         Controls.Add(autoCountGroup);
 
         // --- VelmeVex ---
@@ -525,7 +524,8 @@ public sealed class SetupForm : Form
     private static TableLayoutPanel NewFieldTable() =>
         new()
         {
-            Dock = DockStyle.Fill,
+            Dock = DockStyle.Top,
+            Height = 136,
             ColumnCount = 2,
             Padding = new Padding(12, 8, 12, 8),
         };
