@@ -1,5 +1,6 @@
 using System.Text.Json;
 using AutoCountGrpc;
+using Synapse.Core.Artifacts;
 using Synapse.Core.Config;
 using Synapse.Core.Protocol;
 using Synapse.Core.Runtime;
@@ -53,6 +54,11 @@ public sealed class CoreRulesTests : IDisposable
         Assert.Throws<ProtocolParseException>(() => ProtocolJson.Parse("not json"));
         Assert.Throws<ProtocolParseException>(() => ProtocolJson.Parse("{\"type\":\"cancel\"}"));
     }
+
+    [Fact]
+    public void CsvTakesTheUnionOfColumnsQuotesFieldsAndWritesNestedValuesAsJson()
+        => Assert.Equal("a,b,c\r\n\"x,y\",\"{\"\"n\"\":1}\",\r\n,,\"q\"\"\"\r\n",
+            CsvWriter.FromJsonArray("[{\"a\":\"x,y\",\"b\":{\"n\":1}},{\"c\":\"q\\\"\",\"a\":null}]"));
 
     [Fact]
     public void ConnectionStringParsesTheUrlAndTokenAndExplainsWhatIsWrong()
