@@ -121,7 +121,7 @@ public sealed class SdkRuntime : IDisposable
                         parameter.ParameterType.IsByRef && !parameter.IsOut,
                         IsServerSuppliedType(Unref(parameter.ParameterType)),
                         parameter.IsOptional,
-                        parameter.HasDefaultValue ? Convert.ToString(parameter.DefaultValue) ?? "null" : ""))
+                        !parameter.HasDefaultValue ? "" : parameter.DefaultValue is null ? "null" : Convert.ToString(parameter.DefaultValue, System.Globalization.CultureInfo.InvariantCulture)))
                     .ToList()))
             .ToList();
         return new SdkTypeDescription(true, entry.Type.FullName ?? typeName, entry.Type.Assembly.GetName().Name ?? "", methods);
