@@ -277,7 +277,7 @@ public sealed class SdkRuntime : IDisposable
     {
         if (string.IsNullOrWhiteSpace(sessionId) || !_sessions.TryGetValue(sessionId!, out var session))
             throw new SdkRuntimeException(SdkErrorCode.Unauthenticated, "Unknown or expired AutoCount session.");
-        if (DateTime.UtcNow - session.LastUsedUtc > _idleLimit)
+        if (IsIdle(session))
         {
             Logout(sessionId!);
             throw new SdkRuntimeException(SdkErrorCode.Unauthenticated, "The AutoCount session expired after being idle.");
@@ -290,8 +290,10 @@ public sealed class SdkRuntime : IDisposable
     private void ReleaseIdleSessions()
     {
         foreach (var pair in _sessions.ToList())
-            if (DateTime.UtcNow - pair.Value.LastUsedUtc > _idleLimit) Logout(pair.Key);
+            if (IsIdle(pair.Value)) Logout(pair.Key);
     }
+
+    private bool IsIdle(SdkSession session) => DateTime.UtcNow - session.LastUsedUtc > _idleLimit;
 
     private static IReadOnlyList<CatalogType> LoadCatalog()
     {
