@@ -207,9 +207,9 @@ internal sealed class Gateway(GatewayOptions options)
     private async Task RelayAsync(HttpListenerContext context, string id)
     {
         // A connector that has just connected gets a moment to say hello.
-        for (var i = 0; i < 50 && _byId.TryGetValue(id, out var waiting) && waiting.Socket is not null && !waiting.SaidHello; i++)
+        for (var i = 0; i < 50 && Connected(id) is ({ SaidHello: false }, _); i++)
             await Task.Delay(100);
-        if (!_byId.TryGetValue(id, out var connector) || connector.Socket is not { } socket || !connector.SaidHello)
+        if (Connected(id) is not ({ SaidHello: true } connector, var socket))
         {
             await ReplyAsync(context, 409, Error($"Connector '{id}' is not connected."));
             return;
@@ -242,7 +242,7 @@ internal sealed class Gateway(GatewayOptions options)
 
     private async Task CancelAsync(HttpListenerContext context, string id, string requestId)
     {
-        if (!_byId.TryGetValue(id, out var connector) || connector.Socket is not { } socket)
+        if (Connected(id) is not (var connector, var socket))
         {
             await ReplyAsync(context, 409, Error($"Connector '{id}' is not connected."));
             return;
@@ -260,8 +260,7 @@ internal sealed class Gateway(GatewayOptions options)
 
     private async Task CloseAsync(HttpListenerContext context, string id)
     {
-        if (!_byId.TryGetValue(id, out var connector) || connector.Socket is not { } socket
-            || !int.TryParse(context.Request.QueryString["code"], out var code))
+        if (Connected(id) is not (_, var socket) || !int.TryParse(context.Request.QueryString["code"], out var code))
         {
             await ReplyAsync(context, 409, Error($"Connector '{id}' is not connected, or no close code was given."));
             return;
@@ -270,6 +269,10 @@ internal sealed class Gateway(GatewayOptions options)
         await CloseQuietlyAsync(socket, code, "closed by the VelmeVex user");
         await ReplyAsync(context, 200, new JsonObject { ["closed"] = code });
     }
+
+    /// <summary>The connector and its socket, while it is connected.</summary>
+    private (Connector Connector, WebSocket Socket)? Connected(string id)
+        => _byId.TryGetValue(id, out var connector) && connector.Socket is { } socket ? (connector, socket) : null;
 
     private async Task StoreArtifactAsync(HttpListenerContext context, string id)
     {
