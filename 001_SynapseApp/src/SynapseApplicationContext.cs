@@ -295,15 +295,22 @@ public sealed class SynapseApplicationContext : ApplicationContext
 
     private void ShowSettings()
     {
-        if (_settingsForm is null)
+        if (_settingsForm is not null)
         {
-            var settings = new SettingsPresenter(_secrets, new RegistryAutoStartService());
-            _settingsForm = new SettingsForm(_paths, _config, _setupPresenter, settings, OpenLogFolder, RestartConnectorAsync);
-            _settingsForm.FormClosed += (_, _) => _settingsForm = null;
+            _settingsForm.Activate();
+            return;
         }
 
-        _settingsForm.Show();
-        _settingsForm.Activate();
+        var settings = new SettingsPresenter(_secrets, new RegistryAutoStartService());
+        using var form = _settingsForm = new SettingsForm(_paths, _config, _setupPresenter, settings, OpenLogFolder, RestartConnectorAsync);
+        try
+        {
+            form.ShowDialog();
+        }
+        finally
+        {
+            _settingsForm = null;
+        }
     }
 
     private void OpenLogFolder()

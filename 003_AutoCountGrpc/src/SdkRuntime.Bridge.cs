@@ -54,7 +54,7 @@ public sealed class SdkRuntime : IDisposable
         {
             session = AutoCountSdk.CreateSession(AutoCountSdk.CreateDefaultSetting(_options.Server, _options.DbName));
             if (!AutoCountSdk.Login(session, username, password))
-                throw new SdkRuntimeException(SdkErrorCode.Unauthenticated,
+                throw new SdkRuntimeException(SdkErrorCode.AutocountError,
                     $"AutoCount refused the login of '{username}' to '{_options.DbName}' on '{_options.Server}'.");
         }
         catch (Exception exception)

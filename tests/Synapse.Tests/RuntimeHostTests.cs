@@ -74,7 +74,7 @@ public sealed class RuntimeHostTests : IDisposable
 
         Assert.True(good.Success, good.Error);
         Assert.Equal((StandIn.Book, StandIn.Server, StandIn.User, "1.0.0.0"), (good.AccountBook, good.Server, good.User, good.SdkVersion));
-        Assert.Equal(ErrorUserMessages.For(ErrorCodes.Unauthenticated), wrong.Error);
+        Assert.Equal($"AutoCount refused the login of '{StandIn.User}' to '{StandIn.Book}' on '{StandIn.Server}'.", wrong.Error);
         Assert.Equal("AutoCount server, account book and username are required.", missing.Error);
     }
 

@@ -26,8 +26,8 @@ public sealed class SdkRuntimeTests : IDisposable
     }
 
     [Fact]
-    public void WrongPasswordIsUnauthenticated()
-        => Assert.Equal(SdkErrorCode.Unauthenticated,
+    public void WrongPasswordIsRefusedByAutoCount()
+        => Assert.Equal(SdkErrorCode.AutocountError,
             Assert.Throws<SdkRuntimeException>(() => _runtime.Login(StandIn.User, "wrong")).Code);
 
     [Fact]
