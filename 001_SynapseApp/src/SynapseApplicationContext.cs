@@ -311,6 +311,9 @@ public sealed class SynapseApplicationContext : ApplicationContext
         {
             _settingsForm = null;
         }
+
+        // An exit while the dialog was open ended only its modal loop; end the application's loop too.
+        if (_exiting) ExitThread();
     }
 
     private void OpenLogFolder()
