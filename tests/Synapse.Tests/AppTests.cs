@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Windows.Forms;
 using Synapse.App;
+using Synapse.App.Forms;
 using Synapse.App.Presenters;
 using Synapse.App.Services;
 using Synapse.App.Tray;
@@ -100,6 +102,7 @@ public sealed class AppTests(VelmeVexStandIn gateway) : IClassFixture<VelmeVexSt
         var stored = new SetupDraft { Server = StandIn.Server, Book = StandIn.Book, Username = StandIn.User };
         Assert.True((await presenter.TestConnectionAsync(stored, useStoredPassword: true)).Success);
         Assert.Equal("", stored.Password);
+        AssertTheTestButtonIsNotCovered(new SetupForm(new AppPaths("test"), saved, presenter, firstRun: false));
     }
 
     [Fact]
@@ -124,6 +127,18 @@ public sealed class AppTests(VelmeVexStandIn gateway) : IClassFixture<VelmeVexSt
         Assert.True(SynapseConfig.LoadOrCreate(configPath).ReadOnly);
         Assert.False(_secrets.Contains("autocount-password"));
         Assert.False(_secrets.Contains(SynapseSecrets.DeviceToken("conn-9")));
+        var setup = new SetupPresenter(new AutoCountConnectionTester(), new PairingService(new PairingClient(gateway.Http, _secrets, NullSynapseLogger.Instance)), _secrets);
+        AssertTheTestButtonIsNotCovered(new SettingsForm(new AppPaths("test"), config, setup, presenter, () => { }));
+    }
+
+    private static void AssertTheTestButtonIsNotCovered(Form form)
+    {
+        using (form)
+        {
+            var group = form.Controls.OfType<GroupBox>().Single(g => g.Text == "AutoCount");
+            var button = group.Controls.OfType<Button>().Single(b => b.Text == "Test connection");
+            Assert.False(group.Controls.OfType<TableLayoutPanel>().Single().Bounds.IntersectsWith(button.Bounds));
+        }
     }
 
     [Fact]

@@ -81,7 +81,8 @@ public sealed class LogForm : Form
     /// <summary>Reloads the tail of the log file, keeping the caret at the end.</summary>
     public void Reload()
     {
-        var updated = ReadTail();
+        // The rich text box gives back each "\r\n" as "\n", so the file's line ends are read that way.
+        var updated = ReadTail().Replace("\r\n", "\n");
         // The text is replaced only when it changed, so an idle log does not reset the scroll or
         // selection every tick.
         if (!string.Equals(_text.Text, updated, StringComparison.Ordinal))

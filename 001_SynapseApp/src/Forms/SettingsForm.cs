@@ -67,7 +67,7 @@ public sealed class SettingsForm : Form
         MaximizeBox = false;
 
         var autoCountGroup = new GroupBox { Text = "AutoCount", Location = new Point(16, 12), Size = new Size(724, 190), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
-        var table = new TableLayoutPanel { Dock = DockStyle.Top, Height = 136, ColumnCount = 2, Padding = new Padding(12, 8, 12, 8) };
+        var table = new TableLayoutPanel { Dock = DockStyle.Top, Height = 130, ColumnCount = 2, Padding = new Padding(12, 8, 12, 8) };
         _server = AddField(table, "Server", config.AutoCountServer, row: 1);
         _book = AddField(table, "Account book", config.AutoCountBook, row: 2);
         _username = AddField(table, "Username", config.AutoCountUsername, row: 3);
@@ -78,10 +78,10 @@ public sealed class SettingsForm : Form
             ? "Leave blank to keep the stored password"
             : "No password stored";
         autoCountGroup.Controls.Add(table);
-        _testButton = new Button { Text = "Test connection", Location = new Point(16, 156), Size = new Size(130, 28) };
+        _testButton = new Button { Text = "Test connection", Location = new Point(16, 150), Size = new Size(130, 28) };
         _testButton.Click += async (_, _) => await OnTestConnectionAsync();
         autoCountGroup.Controls.Add(_testButton);
-        _testResult = new Label { Location = new Point(156, 156), Size = new Size(552, 34), AutoEllipsis = true, Text = "Not tested yet.", ForeColor = SystemColors.GrayText };
+        _testResult = new Label { Location = new Point(156, 150), Size = new Size(552, 34), AutoEllipsis = true, Text = "Not tested yet.", ForeColor = SystemColors.GrayText };
         autoCountGroup.Controls.Add(_testResult);
         Controls.Add(autoCountGroup);
 

@@ -94,7 +94,7 @@ public sealed class SetupForm : Form
         _testButton = new Button
         {
             Text = "Test connection",
-            Location = new Point(16, 156),
+            Location = new Point(16, 150),
             Size = new Size(130, 28),
         };
         _testButton.Click += async (_, _) => await OnTestConnectionAsync();
@@ -102,7 +102,7 @@ public sealed class SetupForm : Form
 
         _testResult = new Label
         {
-            Location = new Point(156, 156),
+            Location = new Point(156, 150),
             Size = new Size(552, 34),
             AutoEllipsis = true,
             Text = "Not tested yet.",
@@ -525,7 +525,7 @@ public sealed class SetupForm : Form
         new()
         {
             Dock = DockStyle.Top,
-            Height = 136,
+            Height = 130,
             ColumnCount = 2,
             Padding = new Padding(12, 8, 12, 8),
         };
