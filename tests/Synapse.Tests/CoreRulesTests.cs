@@ -95,12 +95,14 @@ public sealed class CoreRulesTests : IDisposable
         var sdkOwn = RuntimeErrors.Map(new SdkRuntimeException(SdkErrorCode.AutocountError, "Item X does not exist."));
         var busy = RuntimeErrors.Map(new SdkRuntimeException(SdkErrorCode.ResourceExhausted, "full"));
         var other = RuntimeErrors.Map(new InvalidOperationException("boom"));
+        var timedOut = RuntimeErrors.Map(new SdkRuntimeException(SdkErrorCode.OperationTimeout, "gave up"));
 
         Assert.Equal((ErrorCodes.Unauthenticated, false), (refused.Code, refused.Retryable));
         Assert.Equal(ErrorUserMessages.For(ErrorCodes.Unauthenticated), refused.UserMessage);
         Assert.Equal((ErrorCodes.Internal, "Item X does not exist."), (sdkOwn.Code, sdkOwn.UserMessage));
         Assert.Equal((ErrorCodes.Busy, true), (busy.Code, busy.Retryable));
         Assert.Equal("InvalidOperationException: boom", other.Message);
+        Assert.Equal((ErrorCodes.UnknownOutcome, false), (timedOut.Code, timedOut.Retryable));
         Assert.Equal(ErrorCodes.DeadlineExceeded, RuntimeErrors.Map(new OperationCanceledException()).Code);
     }
 

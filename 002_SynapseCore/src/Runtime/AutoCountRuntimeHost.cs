@@ -237,9 +237,11 @@ public sealed class AutoCountRuntimeHost : IDisposable
             IAutoCountRuntime? previous;
             // The new runtime is installed and the old one captured under the lock. The previous
             // runtime is disposed only after the lock is released. Handles are cleared because
-            // they were issued by the runtime being replaced.
+            // they were issued by the runtime being replaced. A Dispose that ran during the login
+            // fails it here, so the new runtime is disposed below and not installed.
             lock (_lifecycleGate)
             {
+                ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
                 previous = _runtime;
                 _runtime = runtime;
                 _sessionId = result.SessionId;
@@ -247,7 +249,16 @@ public sealed class AutoCountRuntimeHost : IDisposable
                 _handleOwners.Clear();
             }
 
-            previous?.Dispose();
+            try
+            {
+                previous?.Dispose();
+            }
+            catch (Exception exception)
+            {
+                // The new runtime is installed by now, so a failure of the old one is only logged.
+                _logger.Warn("The previous AutoCount runtime could not be disposed.", exception);
+            }
+
             _logger.Info(
                 $"AutoCount login succeeded for '{_config.AutoCountBook}' as '{result.LoginUserId}'.");
             return Task.FromResult(result);

@@ -72,7 +72,7 @@ public static class RuntimeErrors
             SdkErrorCode.Unimplemented => ErrorCodes.Unimplemented,
             SdkErrorCode.ResourceExhausted => ErrorCodes.Busy,
             // The request may have reached AutoCount before the SDK gave up, so callers must remain uncertain.
-            SdkErrorCode.OperationTimeout => ErrorCodes.DeadlineExceeded,
+            SdkErrorCode.OperationTimeout => ErrorCodes.UnknownOutcome,
             SdkErrorCode.AutocountError or SdkErrorCode.InternalError or SdkErrorCode.VersionIncompatible
                 or SdkErrorCode.RequestUnavailable or SdkErrorCode.StaleReference or SdkErrorCode.ReentrantInvocation
                 or SdkErrorCode.ProcessTerminated => ErrorCodes.Internal,
