@@ -1,5 +1,5 @@
 // Stand-in for the AutoCount SDK (the accounting program can't be had here): only what
-// 003_AutoCountGrpc calls. A DBSetting names one account book on one server.
+// AutoCountGrpc calls. A DBSetting names one account book on one server.
 using System.Data;
 
 namespace AutoCount.Data;
