@@ -1,4 +1,5 @@
 using System;
+using Synapse.Core;
 using Synapse.Core.Config;
 
 namespace Synapse.App;
@@ -32,14 +33,14 @@ public sealed record SynapseStatus(
             VelmeVex: VelmeVexState.Disconnected,
             AutoCountError: null,
             LastError: null,
-            AccountBook: Empty(config.AutoCountBook),
-            Server: Empty(config.AutoCountServer),
-            AutoCountUser: Empty(config.AutoCountUsername),
+            AccountBook: NullIfBlank(config.AutoCountBook),
+            Server: NullIfBlank(config.AutoCountServer),
+            AutoCountUser: NullIfBlank(config.AutoCountUsername),
             SdkVersion: null,
-            VelmeVexBaseUrl: Empty(config.VelmeVexBaseUrl),
-            ConnectorId: Empty(config.ConnectorId),
-            TenantId: Empty(config.TenantId),
-            ProtocolVersion: 1,
+            VelmeVexBaseUrl: NullIfBlank(config.VelmeVexBaseUrl),
+            ConnectorId: NullIfBlank(config.ConnectorId),
+            TenantId: NullIfBlank(config.TenantId),
+            ProtocolVersion: SynapseInfo.ProtocolVersion,
             QueueDepth: 0,
             ReadOnly: config.ReadOnly || !config.AllowWrites,
             StartedAt: startedAt);
@@ -49,5 +50,5 @@ public sealed record SynapseStatus(
     /// becomes null. Any other value is kept exactly as given, surrounding spaces included. Every
     /// text field seeded from configuration goes through this.
     /// </summary>
-    private static string? Empty(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
+    private static string? NullIfBlank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
 }
