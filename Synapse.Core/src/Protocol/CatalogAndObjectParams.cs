@@ -4,7 +4,7 @@ namespace Synapse.Core.Protocol;
 
 /// <summary>
 /// <c>describeType</c> request body — read-only metadata about a type
-/// (ctors, properties, methods) without instantiating anything. v0.10.0+.
+/// (ctors, properties, methods) without instantiating anything.
 /// </summary>
 public sealed record DescribeTypeParams
 {
@@ -20,7 +20,7 @@ public sealed record DescribeTypeParams
 
 /// <summary>
 /// <c>searchMethods</c> request body — substring search across known
-/// method names. v0.10.0+.
+/// method names.
 /// </summary>
 public sealed record SearchMethodsParams
 {
@@ -57,7 +57,7 @@ public sealed record InvokeParams
     public JsonElement? Args { get; init; }
     /// <summary>Optional instance handle (or null for statics).</summary>
     public string? Instance { get; init; }
-    /// <summary>v0.8 — caller approval marker.</summary>
+    /// <summary>Caller approval marker.</summary>
     public Approval Approval { get; init; }
 }
 
